@@ -30,6 +30,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.Routing;
+using SelectionParams = Fenrivo.WebForms.QI.SelectionParams;
 
 namespace Fenrivo.WebForms
 {

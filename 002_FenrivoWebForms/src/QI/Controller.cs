@@ -309,6 +309,7 @@ namespace Fenrivo.WebForms.QI
 			{
 				if (_session.IsLogged)
 					await Logout(true);
+				SetCurrentContext(ctx);
 
 				var extra = PrepareLoginParams();
 
@@ -332,8 +333,10 @@ namespace Fenrivo.WebForms.QI
 
 		public async Task LoginInternal()
 		{
+			var ctx = HttpContext.Current;
 			if (_session.IsLogged)
 				await Logout(false).ConfigureAwait(true);
+			SetCurrentContext(ctx);
 			(bool success, Exception exception) res = (false, null);
 			if (!string.IsNullOrEmpty(SessionUserName))
 			{
@@ -998,7 +1001,7 @@ namespace Fenrivo.WebForms.QI
 		}
 
 		private static ICryptoTransform _encryptor;
-		internal static ICryptoTransform GetEncryptor(Config config, bool forceNew = false)
+		internal static ICryptoTransform GetEncryptor(Config config = null, bool forceNew = false)
 		{
 			if (forceNew && config != null)
 				return CreateCryptoAlg(config).CreateEncryptor();
@@ -1013,7 +1016,7 @@ namespace Fenrivo.WebForms.QI
 		}
 
 		private static ICryptoTransform _decryptor;
-		internal static ICryptoTransform GetDecryptor(Config config, bool forceNew = false)
+		internal static ICryptoTransform GetDecryptor(Config config = null, bool forceNew = false)
 		{
 			if (forceNew && config != null)
 				return CreateCryptoAlg(config).CreateDecryptor();

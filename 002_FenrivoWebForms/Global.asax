@@ -1,0 +1,1 @@
+<%@ Application Inherits="Fenrivo.WebForms.Global" Language="C#" %>

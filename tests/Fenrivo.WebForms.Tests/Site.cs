@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Fenrivo.WebForms.Tests
+{
+	/// <summary>
+	/// Starts the program through start.sh on a copy of the site in a temporary folder, on free
+	/// ports, and stops it (SIGTERM to start.sh, which stops all three) when the tests are done.
+	/// </summary>
+	public class Site : IDisposable
+	{
+		public static readonly string Root = FindRoot();
+		private readonly Process _process;
+
+		public Site()
+		{
+			Folder = Path.Combine(Path.GetTempPath(), "fenrivo-site-" + Guid.NewGuid().ToString("N"));
+			CopySite(Path.Combine(Root, "002_FenrivoWebForms"), Folder);
+			Port = FreePort();
+			QIPort = FreePort();
+			var info = new ProcessStartInfo("bash", Path.Combine(Root, "start.sh")) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			info.EnvironmentVariables["SITE"] = Folder;
+			info.EnvironmentVariables["PORT"] = Port.ToString();
+			info.EnvironmentVariables["QI_PORT"] = QIPort.ToString();
+			info.EnvironmentVariables["FASTCGI_PORT"] = FreePort().ToString();
+			_process = Process.Start(info);
+			_process.OutputDataReceived += (s, e) => { };
+			_process.ErrorDataReceived += (s, e) => { };
+			_process.BeginOutputReadLine();
+			_process.BeginErrorReadLine();
+			var deadline = DateTime.UtcNow.AddSeconds(60);
+			using (var client = new Client(this))
+			{
+				while (client.Get("").StatusCode != HttpStatusCode.OK)
+				{
+					if (DateTime.UtcNow > deadline || _process.HasExited)
+						throw new Exception("The program did not start.");
+					Thread.Sleep(500);
+				}
+			}
+		}
+
+		public string Folder { get; }
+		public int Port { get; }
+		public int QIPort { get; }
+		public string Url => $"http://127.0.0.1:{Port}/";
+
+		public void Dispose()
+		{
+			Process.Start("kill", "-TERM " + _process.Id).WaitForExit();
+			_process.WaitForExit(10000);
+			Directory.Delete(Folder, true);
+		}
+
+		private static string FindRoot()
+		{
+			var dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(dir, "Fenrivo.WebForms.sln")))
+				dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+			return dir;
+		}
+
+		private static void CopySite(string from, string to)
+		{
+			Directory.CreateDirectory(to);
+			foreach (var file in Directory.GetFiles(from))
+				if (!file.EndsWith(".log") && !file.EndsWith(".csproj"))
+					File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+			foreach (var dir in Directory.GetDirectories(from))
+				if (!new[] { "obj", "src", "FormCache", "Sessions", "Favourites" }.Contains(Path.GetFileName(dir)))
+					CopySite(dir, Path.Combine(to, Path.GetFileName(dir)));
+		}
+
+		private static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+	}
+
+	[CollectionDefinition("site")]
+	public class SiteCollection : ICollectionFixture<Site>
+	{
+	}
+
+	/// <summary>A browser: its own cookies (so its own ASP.NET session) and the newest SSID it was given.</summary>
+	public class Client : IDisposable
+	{
+		private readonly HttpClient _http;
+
+		public Client(Site site)
+		{
+			_http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(site.Url) };
+		}
+
+		public string SSID { get; set; }
+
+		public HttpResponseMessage Get(string path) => _http.GetAsync(path).Result;
+
+		/// <summary>A POST to GetData/dataType; the SSID goes in X-WFSid when one is known.</summary>
+		public HttpResponseMessage Post(string dataType, string body = "", string ssid = null)
+		{
+			var request = new HttpRequestMessage(HttpMethod.Post, "GetData/" + dataType) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+			if ((ssid ?? SSID) != null)
+				request.Headers.Add("X-WFSid", ssid ?? SSID);
+			return _http.SendAsync(request).Result;
+		}
+
+		/// <summary>The JSON answer of a call; its SSID becomes the newest.</summary>
+		public JObject Call(string dataType, string body = "")
+		{
+			var response = Post(dataType, body);
+			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+			var text = response.Content.ReadAsStringAsync().Result;
+			var json = text.Length == 0 ? new JObject() : JObject.Parse(text);
+			if (json["SSID"] != null)
+				SSID = (string)json["SSID"];
+			return json;
+		}
+
+		public void Dispose() => _http.Dispose();
+	}
+}
