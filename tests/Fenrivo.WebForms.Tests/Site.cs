@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -39,9 +40,9 @@ namespace Fenrivo.WebForms.Tests
 			_process.BeginOutputReadLine();
 			_process.BeginErrorReadLine();
 			var deadline = DateTime.UtcNow.AddSeconds(60);
-			using (var client = new Client(this))
+			using (var http = new HttpClient())
 			{
-				while (client.Get("").StatusCode != HttpStatusCode.OK)
+				while (!Answers(http))
 				{
 					if (DateTime.UtcNow > deadline || _process.HasExited)
 						throw new Exception("The program did not start.");
@@ -50,10 +51,42 @@ namespace Fenrivo.WebForms.Tests
 			}
 		}
 
+		private bool Answers(HttpClient http)
+		{
+			try
+			{
+				return http.GetAsync(Url).Result.StatusCode == HttpStatusCode.OK;
+			}
+			catch (AggregateException)
+			{
+				return false;
+			}
+		}
+
 		public string Folder { get; }
 		public int Port { get; }
 		public int QIPort { get; }
 		public string Url => $"http://127.0.0.1:{Port}/";
+
+		/// <summary>
+		/// Sets one element of the copy's WebForms.config (added when missing) until disposed. Only
+		/// controllers made afterwards, that is new clients, read it.
+		/// </summary>
+		public IDisposable Config(string element, string value)
+		{
+			var file = Path.Combine(Folder, "WebForms.config");
+			var original = File.ReadAllText(file);
+			var changed = Regex.Replace(original, $@"\s*<{element}>.*?</{element}>|\s*<{element} />", "");
+			File.WriteAllText(file, changed.Replace("</Config>", $"  <{element}>{value}</{element}>\n</Config>"));
+			return new Restore(() => File.WriteAllText(file, original));
+		}
+
+		private class Restore : IDisposable
+		{
+			private readonly Action _restore;
+			public Restore(Action restore) => _restore = restore;
+			public void Dispose() => _restore();
+		}
 
 		public void Dispose()
 		{
@@ -104,6 +137,7 @@ namespace Fenrivo.WebForms.Tests
 		public Client(Site site)
 		{
 			_http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(site.Url) };
+			Get("");
 		}
 
 		public string SSID { get; set; }
@@ -129,6 +163,17 @@ namespace Fenrivo.WebForms.Tests
 			if (json["SSID"] != null)
 				SSID = (string)json["SSID"];
 			return json;
+		}
+
+		/// <summary>Signs in and keeps the SSID.</summary>
+		public JObject Login(string login, string password) => Call("Login", $"[\"{login}\",\"{password}\"]");
+
+		/// <summary>The message of the exception that the call answered.</summary>
+		public string Error(string dataType, string body = "")
+		{
+			var json = Call(dataType, body);
+			Assert.Equal("exception", (string)json["Type"]);
+			return (string)json["Data"]["Message"];
 		}
 
 		public void Dispose() => _http.Dispose();
