@@ -60,4 +60,4 @@ pids+=($!)
 nginx -c "$run/nginx.conf" -g 'daemon off;' &
 pids+=($!)
 echo "Fenrivo WebForms on http://127.0.0.1:$port/ (QI server stand-in on $qi_port); Ctrl-C stops."
-wait -n
+wait

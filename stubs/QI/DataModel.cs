@@ -199,6 +199,21 @@ namespace QI.DataModel
 
 	public class Memo : ContainerItem { }
 
+	public class Chart : ContainerItem
+	{
+		public int ChartType { get; set; }
+		public SeriesDef[] Series { get; set; }
+	}
+
+	public class SeriesDef
+	{
+		public string FieldNameX { get; set; }
+		public string FieldNameY { get; set; }
+		public string FontColor { get; set; }
+		public string DSPFID { get; set; }
+		public string Caption { get; set; }
+	}
+
 	/// <summary>Reads a container item into the class that its ItemType names.</summary>
 	public class ContainerItemConverter : JsonConverter
 	{

@@ -119,6 +119,16 @@ namespace QIServer
 				case "LoginPasswordNew": return LoginPasswordNew(args);
 				case "LoginPasswordRecovery": return LoginPasswordRecovery(args);
 			}
+			UserOfTicket(ticket);
+			switch (method)
+			{
+				case "GetForm": return GetForm(args);
+				case "GetSelectFunction": return GetSelectFunction(args);
+				case "ExecuteSelectFunction": return ExecuteSelectFunction(args);
+				case "ExecuteFunction": return ExecuteFunction(args);
+				case "SetData": return SetData(args);
+				case "ProcessData": return ProcessData(args);
+			}
 			throw new Fault("Unknown method: " + method);
 		}
 

@@ -88,8 +88,21 @@ namespace Fenrivo.WebForms.Tests
 			public void Dispose() => _restore();
 		}
 
+		/// <summary>Stops the QI server stand-in and starts a new one on the same port: tickets and changes are gone.</summary>
+		public void RestartQIServer()
+		{
+			Process.Start("pkill", $"-f \"^mono .*QIServer.exe {QIPort} \"").WaitForExit();
+			_restarted?.Kill();
+			var server = Path.Combine(Root, "stubs", "QIServer", "bin");
+			_restarted = Process.Start(new ProcessStartInfo("mono", $"\"{server}/QIServer.exe\" {QIPort} \"{server}/data.json\"") { UseShellExecute = false, RedirectStandardOutput = true });
+			Assert.StartsWith("QI server", _restarted.StandardOutput.ReadLine());
+		}
+
+		private Process _restarted;
+
 		public void Dispose()
 		{
+			_restarted?.Kill();
 			Process.Start("kill", "-TERM " + _process.Id).WaitForExit();
 			_process.WaitForExit(10000);
 			Directory.Delete(Folder, true);
@@ -164,6 +177,9 @@ namespace Fenrivo.WebForms.Tests
 				SSID = (string)json["SSID"];
 			return json;
 		}
+
+		/// <summary>A call whose body is JSON.</summary>
+		public JObject Call(string dataType, JObject body) => Call(dataType, body.ToString());
 
 		/// <summary>Signs in and keeps the SSID.</summary>
 		public JObject Login(string login, string password) => Call("Login", $"[\"{login}\",\"{password}\"]");

@@ -1,0 +1,41 @@
+using System;
+using System.Security.Cryptography;
+using Fenrivo.WebForms.QI;
+using Xunit;
+
+namespace Fenrivo.WebForms.Tests
+{
+	/// <summary>The encryption of ids that Converters, DecryptSentData and ParseMasterID rest on.</summary>
+	public class IdEncryptionTests
+	{
+		private static Config KeyedConfig(bool encryptIds)
+		{
+			using (var aes = Aes.Create())
+				return new Config { EncryptIDs = encryptIds, EncryptionKey = Convert.ToBase64String(aes.Key), EncryptionIV = Convert.ToBase64String(aes.IV) };
+		}
+
+		[Fact]
+		public void EncryptAndDecryptRoundTrip_PlainIdsAndForeignTextPassThrough()
+		{
+			var config = KeyedConfig(true);
+			var encrypted = Controller.Encrypt(config, "259541");
+			Assert.False(encrypted.IsID());
+			Assert.Equal("259541", Controller.Decrypt(config, encrypted));
+			Assert.Equal("259541,11241", Controller.Decrypt(config, "259541,11241"));
+			Assert.Equal("no-base64!", Controller.Decrypt(config, "no-base64!"));
+			Assert.Null(Controller.Decrypt(config, "QUJD"));
+
+			var plain = KeyedConfig(false);
+			Assert.Equal("259541", Controller.Encrypt(plain, "259541"));
+		}
+
+		[Theory]
+		[InlineData("259541,11241", true)]
+		[InlineData("12a", false)]
+		[InlineData("", false)]
+		public void IsIDAcceptsOnlyDigitsAndCommas(string text, bool isId)
+		{
+			Assert.Equal(isId, text.IsID());
+		}
+	}
+}
