@@ -519,6 +519,7 @@ namespace Fenrivo.WebForms
                                 System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(10);
                                 ctx.Response.ContentType = "image/png";
                                 qrCodeImage.Save(ctx.Response.OutputStream, ImageFormat.Png);
+                                ctx.Response.Flush();
                                 break;
                             }
                         case "GetDataToSign":

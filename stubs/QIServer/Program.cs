@@ -70,6 +70,18 @@ namespace QIServer
 						case "soap":
 							Answer(ctx, "application/json", Encoding.UTF8.GetBytes(Call(JObject.Parse(body)).ToString(Formatting.None)));
 							break;
+						case "doc":
+							var doc = Document(query["token"]);
+							Answer(ctx, (string)doc["contentType"], DocumentBytes(doc), (string)doc["fileName"]);
+							break;
+						case "page":
+							UserOfTicket(query["cid"]);
+							Answer(ctx, "text/html; charset=utf-8", DocumentBytes(Document(query["token"])));
+							break;
+						case "sign":
+							Sign(query["token"], body);
+							Answer(ctx, "text/plain", Encoding.UTF8.GetBytes("OK"));
+							break;
 						default:
 							throw new Fault("Unknown act: " + query["act"]);
 					}
@@ -128,6 +140,7 @@ namespace QIServer
 				case "ExecuteFunction": return ExecuteFunction(args);
 				case "SetData": return SetData(args);
 				case "ProcessData": return ProcessData(args);
+				case "UploadAttachment": return UploadAttachment(args);
 			}
 			throw new Fault("Unknown method: " + method);
 		}

@@ -158,9 +158,11 @@ namespace Fenrivo.WebForms.Tests
 		public HttpResponseMessage Get(string path) => _http.GetAsync(path).Result;
 
 		/// <summary>A POST to GetData/dataType; the SSID goes in X-WFSid when one is known.</summary>
-		public HttpResponseMessage Post(string dataType, string body = "", string ssid = null)
+		public HttpResponseMessage Post(string dataType, string body = "", string ssid = null) => Post(dataType, new StringContent(body, Encoding.UTF8, "application/json"), ssid);
+
+		public HttpResponseMessage Post(string dataType, HttpContent content, string ssid = null)
 		{
-			var request = new HttpRequestMessage(HttpMethod.Post, "GetData/" + dataType) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+			var request = new HttpRequestMessage(HttpMethod.Post, "GetData/" + dataType) { Content = content };
 			if ((ssid ?? SSID) != null)
 				request.Headers.Add("X-WFSid", ssid ?? SSID);
 			return _http.SendAsync(request).Result;

@@ -803,6 +803,7 @@ namespace Fenrivo.WebForms.QI
 		{
 			var fi = _favouriteItems;
 			fi.Items.RemoveAll(i => i.FormID == item.FormID && i.MasterID == item.MasterID);
+			fi.Save();
 			return Task.FromResult(fi.Items);
 		}
 		#endregion
