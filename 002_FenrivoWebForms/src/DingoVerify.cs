@@ -19,7 +19,7 @@ namespace Fenrivo.WebForms
 			string fileName = dto.fileName;
 			// Only one pair of surrounding double quotes is removed, for example "\"a.pdf\""
 			// becomes "a.pdf"; a lone '"' of length 1 is left unchanged.
-			if (!string.IsNullOrEmpty(fileName) && fileName.StartsWith("\"") && fileName.EndsWith("\""))
+			if (!string.IsNullOrEmpty(fileName) && fileName.Length > 1 && fileName.StartsWith("\"") && fileName.EndsWith("\""))
 			{ // remove "
 				fileName = fileName.Substring(1, fileName.Length - 2);
 			}

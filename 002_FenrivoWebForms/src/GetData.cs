@@ -617,6 +617,7 @@ namespace Fenrivo.WebForms
                                 {
                                     client.Timeout = TimeSpan.FromMinutes(2);
                                     string pageBody = await client.GetStringAsync(url);
+                                    HttpContext.Current = ctx;
                                     if (isHtml)
                                     {
                                         int idxStart = pageBody.IndexOf("<body", StringComparison.InvariantCultureIgnoreCase);

@@ -76,7 +76,7 @@ namespace Fenrivo.WebForms.Tests
 		{
 			var file = Path.Combine(Folder, "WebForms.config");
 			var original = File.ReadAllText(file);
-			var changed = Regex.Replace(original, $@"\s*<{element}>.*?</{element}>|\s*<{element} />", "");
+			var changed = Regex.Replace(original, $@"\s*<{element}>.*?</{element}>|\s*<{element} />", "", RegexOptions.Singleline);
 			File.WriteAllText(file, changed.Replace("</Config>", $"  <{element}>{value}</{element}>\n</Config>"));
 			return new Restore(() => File.WriteAllText(file, original));
 		}
