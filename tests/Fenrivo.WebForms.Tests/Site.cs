@@ -88,6 +88,20 @@ namespace Fenrivo.WebForms.Tests
 			public void Dispose() => _restore();
 		}
 
+		/// <summary>
+		/// Writes a signed-in session to Sessions/&lt;session id&gt;.sav the way ControllerRegister saves it
+		/// on shutdown, encrypted with the site's key (made on the first call that makes an SSID).
+		/// </summary>
+		public void SaveSession(string sessionId, ControllerPersistenceData data)
+		{
+			using (var client = new Client(this))
+				client.Call("GetTexts");
+			var config = Fenrivo.WebForms.Config.LoadFromFile(Path.Combine(Folder, "WebForms.config"), false);
+			Directory.CreateDirectory(Path.Combine(Folder, "Sessions"));
+			using (var aes = new System.Security.Cryptography.RijndaelManaged { Key = Convert.FromBase64String(config.EncryptionKey), IV = Convert.FromBase64String(config.EncryptionIV) })
+				data.SaveToFile(Path.Combine(Folder, "Sessions", sessionId + ".sav"), aes.CreateEncryptor());
+		}
+
 		/// <summary>Stops the QI server stand-in and starts a new one on the same port: tickets and changes are gone.</summary>
 		public void RestartQIServer()
 		{
@@ -146,12 +160,16 @@ namespace Fenrivo.WebForms.Tests
 	public class Client : IDisposable
 	{
 		private readonly HttpClient _http;
+		private readonly CookieContainer _cookies = new CookieContainer();
 
 		public Client(Site site)
 		{
-			_http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(site.Url) };
+			_http = new HttpClient(new HttpClientHandler { CookieContainer = _cookies, AllowAutoRedirect = false }) { BaseAddress = new Uri(site.Url) };
 			Get("");
 		}
+
+		/// <summary>The ASP.NET session id that the start page gave this browser.</summary>
+		public string SessionId => _cookies.GetCookies(_http.BaseAddress)["ASP.NET_SessionId"].Value;
 
 		public string SSID { get; set; }
 
