@@ -122,7 +122,7 @@ namespace Fenrivo.WebForms
 
                 if (!string.IsNullOrEmpty(viewFunctionId))
                 {
-                    var js = GenerateRecordLink(viewFunctionId, extractedData);
+                    var js = GenerateRecordLink(viewFunctionId, "'" + extractedData + "'");
                     return $"[Otevřít záznam]({js})";
                 }
 

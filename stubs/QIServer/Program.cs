@@ -141,6 +141,7 @@ namespace QIServer
 				case "SetData": return SetData(args);
 				case "ProcessData": return ProcessData(args);
 				case "UploadAttachment": return UploadAttachment(args);
+				case "GetAIConfig": return new JObject { ["Areas"] = _data["aiAreas"]?.DeepClone() };
 			}
 			throw new Fault("Unknown method: " + method);
 		}

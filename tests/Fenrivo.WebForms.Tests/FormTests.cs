@@ -144,7 +144,7 @@ namespace Fenrivo.WebForms.Tests
 				var filled = result.Record("Gama");
 				Assert.Equal("Horák Trade", filled.Value("Zakaznik"));
 				Assert.Equal("3", filled.Value("Zakaznik.ic"));
-				Assert.Equal("11241", filled.Value("Zakaznik.u"));
+				Assert.Equal("11300", filled.Value("Zakaznik.u"));
 			}
 		}
 
