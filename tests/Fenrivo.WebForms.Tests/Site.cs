@@ -49,6 +49,9 @@ namespace Fenrivo.WebForms.Tests
 					Thread.Sleep(500);
 				}
 			}
+			// The first SSID makes the site's EncryptionKey, saved in WebForms.config before any Config override.
+			using (var client = new Client(this))
+				client.Call("GetTexts");
 		}
 
 		private bool Answers(HttpClient http)
@@ -90,12 +93,10 @@ namespace Fenrivo.WebForms.Tests
 
 		/// <summary>
 		/// Writes a signed-in session to Sessions/&lt;session id&gt;.sav the way ControllerRegister saves it
-		/// on shutdown, encrypted with the site's key (made on the first call that makes an SSID).
+		/// on shutdown, encrypted with the site's key.
 		/// </summary>
 		public void SaveSession(string sessionId, ControllerPersistenceData data)
 		{
-			using (var client = new Client(this))
-				client.Call("GetTexts");
 			var config = Fenrivo.WebForms.Config.LoadFromFile(Path.Combine(Folder, "WebForms.config"), false);
 			Directory.CreateDirectory(Path.Combine(Folder, "Sessions"));
 			using (var aes = new System.Security.Cryptography.RijndaelManaged { Key = Convert.FromBase64String(config.EncryptionKey), IV = Convert.FromBase64String(config.EncryptionIV) })
@@ -141,7 +142,7 @@ namespace Fenrivo.WebForms.Tests
 					CopySite(dir, Path.Combine(to, Path.GetFileName(dir)));
 		}
 
-		private static int FreePort()
+		public static int FreePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();

@@ -134,7 +134,14 @@ namespace Fenrivo.WebForms.Common.DataModel
 
             bool retVal = true;
 
-
+            // "Field=Value" or "Field<>Value": the record's value of the field compared with the text;
+            // an empty text stands for an empty value.
+            System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(expression, @"^\s*(?<field>[^=<>\s]+)\s*(?<op><>|=)\s*(?<value>.*?)\s*$");
+            if (match.Success)
+            {
+                bool equal = (record.GetFieldValue(match.Groups["field"].Value) ?? "") == match.Groups["value"].Value;
+                retVal = match.Groups["op"].Value == "=" ? equal : !equal;
+            }
 
             return retVal;
         }
