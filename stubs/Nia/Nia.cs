@@ -80,13 +80,11 @@ namespace Dingo.Authentication.Nia
 				.ToList();
 			var personalId = attributes?.FirstOrDefault(a => a.Item1.EndsWith("PersonIdentifier")).Item3?.FirstOrDefault()
 				?? (string)assertion?.Descendants(Saml + "NameID").FirstOrDefault();
-			var conditions = assertion?.Element(Saml + "Conditions");
 			var saml2Token = assertion?.ToString(SaveOptions.DisableFormatting);
 			return new NiaAuthResult(saml2Token?.ToSecurityToken(), (string)response.Attribute("InResponseTo"),
 				(string)assertion?.Descendants(Saml + "AuthnStatement").FirstOrDefault()?.Attribute("SessionIndex"),
 				success ? personalId : null,
-				(DateTime?)conditions?.Attribute("NotBefore") ?? DateTime.UtcNow, (DateTime?)conditions?.Attribute("NotOnOrAfter") ?? DateTime.UtcNow,
-				attributes, saml2Token);
+				DateTime.UtcNow, DateTime.UtcNow, attributes, saml2Token);
 		}
 
 		/// <summary>Registers an act (ADU) over the hash for the signed-in person.</summary>
@@ -142,8 +140,6 @@ namespace Dingo.Authentication.Nia
 			InResponseTo = inResponseTo;
 			SessionIndex = sessionIndex;
 			PersonalId = personalId;
-			ValidFrom = validFrom;
-			ValidTo = validTo;
 			Attributes = attributes;
 			Saml2Token = saml2Token;
 		}
@@ -152,8 +148,6 @@ namespace Dingo.Authentication.Nia
 		public string InResponseTo { get; }
 		public string SessionIndex { get; }
 		public string PersonalId { get; }
-		public DateTime ValidFrom { get; }
-		public DateTime ValidTo { get; }
 		public IList<(string claim, string displayName, Collection<string> values)> Attributes { get; }
 		public string Saml2Token { get; }
 		public bool IsValidLogin => !string.IsNullOrEmpty(PersonalId);

@@ -157,7 +157,7 @@ namespace QI.Services
 				sb.Append("**").Append(area.Name).Append("**\n\n");
 				foreach (var record in records)
 				{
-					sb.Append("- ").Append(string.Join(", ", area.Fields.Select(f => FieldValue(record, f)).Where(v => !string.IsNullOrEmpty(v))));
+					sb.Append("- ").Append(string.Join(", ", area.Fields.Select(f => ValueOf(record, f)).Where(v => !string.IsNullOrEmpty(v))));
 					if (area.ViewFunctionId != null && _linkBuilder != null)
 						sb.Append($" [{_linkBuilder.LinkText}]({_linkBuilder.BaseUrl}?functionId={Uri.EscapeDataString(area.ViewFunctionId)}&masterId={Uri.EscapeDataString(record.RecID)})\n");
 					else
@@ -170,7 +170,7 @@ namespace QI.Services
 			return sb.ToString();
 		}
 
-		private static string FieldValue(Record record, string name) => record.FieldValues?.FirstOrDefault(v => v.Name == name)?.Value;
+		private static string ValueOf(Record record, string name) => record.FieldValues?.FirstOrDefault(v => v.Name == name)?.Value;
 
 		/// <summary>The records of each area with a search field that holds a word (4 letters or more) of the text.</summary>
 		private async Task<List<(AIArea Area, List<Record> Records)>> SearchAsync(string text)
@@ -180,7 +180,7 @@ namespace QI.Services
 			foreach (var area in Config.Areas)
 			{
 				var records = (await RecordsAsync(area)).Where(r => area.Fields.Any(f =>
-					words.Any(w => (FieldValue(r, f) ?? "").IndexOf(w, StringComparison.CurrentCultureIgnoreCase) >= 0))).ToList();
+					words.Any(w => (ValueOf(r, f) ?? "").IndexOf(w, StringComparison.CurrentCultureIgnoreCase) >= 0))).ToList();
 				if (records.Count > 0)
 					found.Add((area, records));
 			}
