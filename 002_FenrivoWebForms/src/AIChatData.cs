@@ -88,6 +88,7 @@ namespace Fenrivo.WebForms
                 {
                     var sb = new StringBuilder();
                     foreach (var t in toolResults) { sb.Append("<p>"); sb.Append(TranslateTool(t)); sb.Append("</p>"); }
+                    modelMessage = sb.ToString();
                 }
             }
             catch (Exception ex)
@@ -139,7 +140,7 @@ namespace Fenrivo.WebForms
 
                 if (string.IsNullOrEmpty(masterId))
                     masterId = "null";
-                else masterId = "'"+ masterId + "'";
+                else masterId = "'"+ EncodeScriptString(masterId) + "'";
 
                 if (!string.IsNullOrEmpty(functionId) && !string.IsNullOrEmpty(masterId))
                     return GenerateRecordLink(functionId, masterId);
@@ -155,7 +156,13 @@ namespace Fenrivo.WebForms
 
         public string GenerateRecordLink(string functionId, string masterId)
         {
-            return $"javascript:Fenrivo.WebForms.WebApp.WebFormsApp.GetForm('{functionId}', {masterId}, Fenrivo.WebForms.WebApp.WebFormsApp.CurrentForm)";
+            return $"javascript:Fenrivo.WebForms.WebApp.WebFormsApp.GetForm('{EncodeScriptString(functionId)}', {masterId}, Fenrivo.WebForms.WebApp.WebFormsApp.CurrentForm)";
+        }
+
+        /// <summary>A quoted JavaScript string inside a javascript: URL in an HTML attribute.</summary>
+        private static string EncodeScriptString(string value)
+        {
+            return System.Web.HttpUtility.HtmlAttributeEncode(System.Web.HttpUtility.JavaScriptStringEncode(value ?? string.Empty).Replace("%", "\\u0025"));
         }
 
         internal static string TranslateTool(string toolItem)

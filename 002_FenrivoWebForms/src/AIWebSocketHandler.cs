@@ -157,8 +157,10 @@ public class AIWebSocketHandler : WebSocketHandlerBase, IAICommunicationHandler,
         token.Register(() =>
         {
             // Once the entry is removed, a reply that arrives late finds no id and is ignored by
-            // HandleDisplayAlertResult.
-            tcs.TrySetResult(false); // Treat timeout as a failure
+            // HandleDisplayAlertResult. A task already completed by a reply or a send error had
+            // no timeout, so nothing is sent.
+            if (!tcs.TrySetResult(false)) // Treat timeout as a failure
+                return;
 
             // Remove the completion source to clean up
             lock (_completionSourcesLock)
@@ -182,7 +184,7 @@ public class AIWebSocketHandler : WebSocketHandlerBase, IAICommunicationHandler,
         try
         {
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "displayAlert", id = id, title = title, message = message, accept = accept, cancel = cancel });
-            SendAsync(json);
+            Nito.AsyncEx.AsyncContext.Run(() => SendAsync(json));
         }
         catch (Exception ex)
         {
@@ -262,7 +264,7 @@ public class AIWebSocketHandler : WebSocketHandlerBase, IAICommunicationHandler,
         try
         {
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "openForm", id = id, pfpfid = pfpfid });
-            SendAsync(json);
+            Nito.AsyncEx.AsyncContext.Run(() => SendAsync(json));
         }
         catch (Exception ex)
         {
@@ -321,7 +323,10 @@ public class AIWebSocketHandler : WebSocketHandlerBase, IAICommunicationHandler,
         if (_completionSources.Count == 0)
             return;
 
-        foreach (var item in _completionSources.Values.ToList())
+        List<(object tcs, long timestamp, CancellationTokenSource cts)> items;
+        lock (_completionSourcesLock)
+            items = _completionSources.Values.ToList();
+        foreach (var item in items)
         {
             if (item.tcs as TaskCompletionSource<bool> is TaskCompletionSource<bool> tcsb)
             {
@@ -341,7 +346,8 @@ public class AIWebSocketHandler : WebSocketHandlerBase, IAICommunicationHandler,
             item.cts.Dispose();
         }
 
-        _completionSources.Clear();
+        lock (_completionSourcesLock)
+            _completionSources.Clear();
     }
 
     public void Dispose()

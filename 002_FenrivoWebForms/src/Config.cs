@@ -312,8 +312,9 @@ namespace Fenrivo.WebForms
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				QI.Controller.WriteToLog(ex);
 			}
 		}
 
@@ -324,11 +325,14 @@ namespace Fenrivo.WebForms
 		/// <param name="reflectChanges">Hovorí, či sa majú sledovať zmeny súboru.</param>
 		public void InitFromFile(string fileName, bool reflectChanges = true)
 		{
-			// If reflectChanges is true, the watcher belongs to the temporary Config, which is
-			// disposed right after the copy, so this instance ends up not watching.
-			using(Config config = LoadFromFile(fileName, reflectChanges))
+			// The temporary Config is loaded without watching; this instance watches the file itself.
+			using(Config config = LoadFromFile(fileName, false))
 			{
 				CopyFrom(config);
+			}
+			if (reflectChanges)
+			{
+				SetWatching(fileName);
 			}
 		}
 

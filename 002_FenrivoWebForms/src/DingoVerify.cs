@@ -50,7 +50,7 @@ namespace Fenrivo.WebForms
 
 
 			string fileName = dto.fileName;
-			if (!string.IsNullOrEmpty(fileName) && fileName.StartsWith("\"") && fileName.EndsWith("\""))
+			if (!string.IsNullOrEmpty(fileName) && fileName.Length > 1 && fileName.StartsWith("\"") && fileName.EndsWith("\""))
 			{ // remove "
 				fileName = fileName.Substring(1, fileName.Length - 2);
 			}

@@ -507,6 +507,7 @@ namespace Fenrivo.WebForms
         protected WebSocket Socket { get; private set; }
         protected HttpContext Context { get; private set; }
         protected QI.Controller Controller { get; private set; }
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         public void ProcessRequest(HttpContext context)
         {
@@ -586,11 +587,20 @@ namespace Fenrivo.WebForms
         }
 
         /// <summary>
-        /// Every send, including byte arrays, is framed as a single complete Text message.
+        /// Every send, including byte arrays, is framed as a single complete Text message. Sends
+        /// go out one at a time, because a WebSocket allows only one send in progress.
         /// </summary>
         public async Task SendAsync(ArraySegment<byte> data)
         {
-            await Socket.SendAsync(data, WebSocketMessageType.Text, true, CancellationToken.None);
+            await _sendLock.WaitAsync();
+            try
+            {
+                await Socket.SendAsync(data, WebSocketMessageType.Text, true, CancellationToken.None);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         public bool IsReusable => false;

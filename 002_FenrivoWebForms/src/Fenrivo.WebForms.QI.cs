@@ -214,8 +214,9 @@ namespace Fenrivo.WebForms
 						RemoveInstance(c);
 					}
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					Controller.WriteToLog(ex);
 				}
 			}
 
@@ -235,14 +236,14 @@ namespace Fenrivo.WebForms
 					// session configuration. A second failure gives null.
 					data = ControllerPersistenceData.LoadFromFile(fileName, decryptor ?? Controller.GetDecryptor());
 				}
-				catch (CryptographicException)
+				catch (Exception)
 				{
 					decryptor = Controller.GetDecryptor(instance.Config, true);
 					try
 					{ // try again with sessionConfig key
 						data = ControllerPersistenceData.LoadFromFile(fileName, decryptor);
 					}
-					catch (CryptographicException)
+					catch (Exception)
 					{
 						data = null;
 					}

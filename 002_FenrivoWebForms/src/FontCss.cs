@@ -206,11 +206,11 @@ namespace Fenrivo.WebForms
 					int ind = Array.IndexOf(_names, name);
 					if (ind > -1)
 					{
-						// Values in quotes lose their first and last characters, for example
-						// "'Arial'" becomes "Arial".
+						// A value that is one quoted name loses its quotes, for example "'Arial'"
+						// becomes "Arial"; a list such as "'Times New Roman', Arial" is kept as it is.
 						if (value.Length > 1)
 						{
-							if (value[0] == '\'' || value[0] == '"')
+							if ((value[0] == '\'' || value[0] == '"') && value.IndexOf(value[0], 1) == value.Length - 1)
 							{
 								_values[ind] = value.Substring(1, value.Length - 2);
 								continue;

@@ -386,8 +386,8 @@ namespace Fenrivo.WebForms
                                 if (qiDto != null)
                                 {
                                     var sp = qiDto.SelectionParams;
-                                    var form = await controller.ExecuteSelectFunctionAsync(Decrypt(sp.DSPFID), sp.FieldName, sp.DataForm,
-                                        sp.SelectionForm, Decrypt(sp.CurrentDSPFID), sp.CurrentRecord, sp.OriginalRecord);
+                                    var form = await controller.ExecuteSelectFunctionAsync(sp.DSPFID, sp.FieldName, sp.DataForm,
+                                        sp.SelectionForm, sp.CurrentDSPFID, sp.CurrentRecord, sp.OriginalRecord);
                                     HttpContext.Current = ctx;
                                     if (form != null)
                                     {
@@ -513,10 +513,10 @@ namespace Fenrivo.WebForms
                                 {
                                     break;
                                 }
-                                QRCodeGenerator qrGenerator = new QRCodeGenerator();
-                                QRCodeData qrCodeData = qrGenerator.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q);
-                                QRCode qrCode = new QRCode(qrCodeData);
-                                System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(10);
+                                using QRCodeGenerator qrGenerator = new QRCodeGenerator();
+                                using QRCodeData qrCodeData = qrGenerator.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q);
+                                using QRCode qrCode = new QRCode(qrCodeData);
+                                using System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(10);
                                 ctx.Response.ContentType = "image/png";
                                 qrCodeImage.Save(ctx.Response.OutputStream, ImageFormat.Png);
                                 ctx.Response.Flush();
@@ -543,8 +543,9 @@ namespace Fenrivo.WebForms
                                     client.Timeout = TimeSpan.FromMinutes(2);
                                     client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("WebFormsClient", "1.0"));
                                     HttpResponseMessage response = await client.GetAsync(url);
+                                    response.EnsureSuccessStatusCode();
                                     var contentType = response.Content?.Headers?.ContentType?.MediaType ?? "";
-                                    string filename = response.Content.Headers.ContentDisposition.FileName;
+                                    string filename = response.Content.Headers.ContentDisposition?.FileName;
                                     string hash;
                                     string data = "";
                                     if ("application/sha-256".Equals(contentType, StringComparison.InvariantCultureIgnoreCase))
@@ -621,9 +622,11 @@ namespace Fenrivo.WebForms
                                     if (isHtml)
                                     {
                                         int idxStart = pageBody.IndexOf("<body", StringComparison.InvariantCultureIgnoreCase);
-                                        int idxEnd = pageBody.IndexOf(">", idxStart, StringComparison.Ordinal);
+                                        int idxEnd = idxStart < 0 ? -1 : pageBody.IndexOf(">", idxStart, StringComparison.Ordinal);
                                         int idxLastEnd = pageBody.LastIndexOf("</body", StringComparison.InvariantCultureIgnoreCase);
-                                        pageBody = pageBody.Substring(idxEnd + 1, idxLastEnd - idxEnd - 1);
+                                        // A page without a body element is taken whole.
+                                        if (idxEnd > -1 && idxLastEnd > idxEnd)
+                                            pageBody = pageBody.Substring(idxEnd + 1, idxLastEnd - idxEnd - 1);
                                         if (controller.Config.HtmlFilter != null)
                                         {
                                             var conv = new HtmlFilter();
@@ -706,11 +709,13 @@ namespace Fenrivo.WebForms
         {
             public ExceptionInfo(Exception ex)
             {
-                ClassNeme = ex.GetType().ToString();
+                ClassName = ex.GetType().ToString();
                 Message = ex.Message;
+                FieldName = (ex as FormValidationException)?.FieldName;
             }
-            private string ClassNeme;
-            private string Message;
+            public string ClassName;
+            public string Message;
+            public string FieldName;
         }
         private async Task<DataDTO> ProcessSignedDataNia(NiaSignatureDto deserialized)
         {
@@ -1035,7 +1040,7 @@ namespace Fenrivo.WebForms
             }
             else
             {
-                var dto = new Common.DTO.DataDTO { Type = "exception", Data = ex };
+                var dto = new Common.DTO.DataDTO { Type = "exception", Data = new ExceptionInfo(ex) };
                 WriteDtoToResponse(context, dto);
             }
         }

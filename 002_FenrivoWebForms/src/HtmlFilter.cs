@@ -50,8 +50,8 @@ namespace Fenrivo.WebForms
 					{
 						HtmlFilterConfig hfc = Controller.Current.Config.HtmlFilter;
 						// A missing Remove, ReplaceBefore or ReplaceAfter list deserializes as
-						// null and would throw in these loops.
-						foreach (Remove rp in hfc.Remove)
+						// null and is taken as empty.
+						foreach (Remove rp in hfc.Remove ?? new List<Remove>())
 						{
 							if (!string.IsNullOrEmpty(rp.Path))
 							{
@@ -84,11 +84,11 @@ namespace Fenrivo.WebForms
 								_fontsToRemove.Add(fs);
 							}
 						}
-						foreach (ReplaceBefore rb in hfc.ReplaceBefore)
+						foreach (ReplaceBefore rb in hfc.ReplaceBefore ?? new List<ReplaceBefore>())
 						{
 							_replaceBefore.Add(new Tuple<bool, string, string>(rb.RegEx.ToBool(), rb.OldValue, rb.NewValue));
 						}
-						foreach (ReplaceAfter rb in hfc.ReplaceAfter)
+						foreach (ReplaceAfter rb in hfc.ReplaceAfter ?? new List<ReplaceAfter>())
 						{
 							_replaceAfter.Add(new Tuple<bool, string, string>(rb.RegEx.ToBool(), rb.OldValue, rb.NewValue));
 						}
@@ -247,8 +247,10 @@ namespace Fenrivo.WebForms
 							if (!string.IsNullOrEmpty(fs.Family))
 							{
 								// Example: font-family Arial, font-size 12.00px, and color red
-								// give the classes "font-family-arial font-size-12px color-red ".
-								classStyles.AppendFormat("font-family-{0} ", fs.Family.ToLowerInvariant());
+								// give the classes "font-family-arial font-size-12px color-red "; a
+								// family list "'Times New Roman', Arial" gives one class
+								// "font-family-times-new-roman-arial".
+								classStyles.AppendFormat("font-family-{0} ", Regex.Replace(fs.Family.ToLowerInvariant(), @"[\s""',]+", "-").Trim('-'));
 							}
 							// Family is cleared even when it was empty. Size is cleared only when
 							// set; weight and color stay in fs but are not written back in this
@@ -278,23 +280,17 @@ namespace Fenrivo.WebForms
 					}
 					else
 					{ // remove from style list font tag or replace it by subparts
-						// fs is written back once for every rule it does not match. With several
-						// rules the font CSS can be appended several times, and with no rules it
-						// is dropped.
-						for (int i = 0; i < _fontsToRemove.Count; i++)
+						// fs is written back once, unless it matches one of the rules.
+						if (!_fontsToRemove.Any(f => fs.Equals(f)))
 						{
-							FontCss f = _fontsToRemove[i];
-							if (!fs.Equals(f))
+							string st = fs.ToString();
+							if (!string.IsNullOrEmpty(st))
 							{
-								string st = fs.ToString();
-								if (!string.IsNullOrEmpty(st))
-								{
-									sb.Append(st);
-								}
-								if (!string.IsNullOrEmpty(fs.Color))
-								{
-									sb.AppendFormat("color:{0};", fs.Color);
-								}
+								sb.Append(st);
+							}
+							if (!string.IsNullOrEmpty(fs.Color))
+							{
+								sb.AppendFormat("color:{0};", fs.Color);
 							}
 						}
 					}

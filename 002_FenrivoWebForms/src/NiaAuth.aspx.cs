@@ -69,6 +69,8 @@ namespace Fenrivo.WebForms
         async Task LoginWithLoginToken()
         {
             var token = Request.Form["LoginToken"];
+            if (string.IsNullOrEmpty(token))
+                return;
             var key = SecurityTools.CreateKey(QI.Controller.Current.Config.ExtAppId);
             var data = SafeEncryptor.Decrypt(key, Convert.FromBase64String(token));
             var loginInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<LoginInfo>(System.Text.Encoding.UTF8.GetString(data));

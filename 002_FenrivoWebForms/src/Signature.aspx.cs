@@ -55,7 +55,7 @@ namespace Fenrivo.WebForms
                         return client.GetStringAsync(regUrl);
                     });
                 }
-                catch (Exception) { /*assume timeout*/ }
+                catch (System.Threading.Tasks.TaskCanceledException) { /*assume timeout*/ }
                 finally
                 {
                     if (System.Web.HttpContext.Current != bckp)

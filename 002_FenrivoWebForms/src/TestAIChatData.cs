@@ -33,6 +33,7 @@ namespace Fenrivo.WebForms
 		private CancellationTokenSource? _cancellationTokenSource;
 		private string _superSystemPrompt = string.Empty;
 		private Task? _loadSuperPromptTask;
+		private Task? _loadConfigTask;
 		private bool _isLoading;
 		private bool _isConfigLoaded;
 		
@@ -111,7 +112,7 @@ namespace Fenrivo.WebForms
 			_loadSuperPromptTask = LoadSuperSystemPromptAsync();
 			
 			// Load config
-			LoadConfigAsync();
+			_loadConfigTask = LoadConfigAsync();
 		}
 		
 		private async Task LoadConfigAsync()
@@ -311,6 +312,9 @@ namespace Fenrivo.WebForms
 			// Wait for super prompt to load
 			if (_loadSuperPromptTask != null)
 				await _loadSuperPromptTask;
+			// Wait for the areas and tools of the config
+			if (_loadConfigTask != null)
+				await _loadConfigTask;
 			
 			// Message is passed as parameter
 			var userMessage = message.Trim();
@@ -645,7 +649,7 @@ namespace Fenrivo.WebForms
 			var masterIdPattern = @"\(Master[Ii][Dd]:\s*([0-9,]+)\)";
 			
 			// Pattern 2: URL in HTML attribute - capture functionId and masterId
-			var urlPattern = @"https?:\d*//.*/form\?functionId=([^&""]+)&amp;masterId=([^&""]+)(?:&amp;pfpfid=([^""]*))?""";
+			var urlPattern = @"https?:\d*//.*/form\?functionId=([^&""]+)&amp;masterId=([^&""]+)(?:&amp;pfpfid=([^""]*))?(?="")";
 			
 			// First, replace MasterID patterns
 			text = Regex.Replace(text, masterIdPattern, match =>
@@ -676,7 +680,7 @@ namespace Fenrivo.WebForms
 				if (!string.IsNullOrEmpty(functionId))
 				{
 					// Generate javascript link for QI forms
-					var href = GenerateRecordLink(functionId, masterId);
+					var href = GenerateRecordLink(functionId, "'" + EncodeScriptString(masterId) + "'");
 					return $"<a href=\"{href}\">Otevřít záznam</a>";
 				}
 				
@@ -731,7 +735,7 @@ namespace Fenrivo.WebForms
 		private static string EncodeScriptString(string value)
 		{
 			// Escape for a quoted JavaScript string inside a javascript: URL in an HTML attribute
-			return System.Web.HttpUtility.JavaScriptStringEncode(value ?? string.Empty).Replace("%", "\\u0025");
+			return System.Web.HttpUtility.HtmlAttributeEncode(System.Web.HttpUtility.JavaScriptStringEncode(value ?? string.Empty).Replace("%", "\\u0025"));
 		}
 	}
 }

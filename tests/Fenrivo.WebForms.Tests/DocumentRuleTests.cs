@@ -32,11 +32,13 @@ namespace Fenrivo.WebForms.Tests
 		}
 
 		[Fact]
-		public void FontCssParsesTheShorthand_AndRefusesOneWithoutSize()
+		public void FontCssParsesTheShorthand_AndRefusesOneWithoutSize_AndUnquotesOneFamilyName()
 		{
 			var font = new FontCss("font", "italic bold 12px/30px Georgia, serif");
 			Assert.Equal(new[] { "italic", "bold", "12px", "Georgia, serif" }, new[] { font.Style, font.Weight, font.Size, font.Family });
 			Assert.Equal("Invalid font style: bold Georgia", Assert.Throws<Exception>(() => new FontCss("font", "bold Georgia")).Message);
+			Assert.Equal("Arial", new FontCss("font-family", "'Arial'").Family);
+			Assert.Equal("\"Times New Roman\", Arial", new FontCss("font-family", "\"Times New Roman\", Arial").Family);
 		}
 
 		[Fact]

@@ -90,26 +90,30 @@ namespace Fenrivo.WebForms.Tests
 		[Fact]
 		public void HtmlFilterRemovesByFontStyle_OrReplacesFontsWithClasses_OrLeavesThem()
 		{
-			const string rules = "<ReplaceBefore OldValue=\"x\" NewValue=\"x\" /><ReplaceAfter OldValue=\"x\" NewValue=\"x\" />";
 			var token = "GetDataByToken?IsHtml=1&Token=" + Uri.EscapeDataString("?act=page&token=zprava");
-			using (_site.Config("HtmlFilter", $"<FontFilterType>1</FontFilterType>{rules}<Remove FontStyle=\"font-family: Verdana; font-size: 10pt\" />"))
-			using (var client = new Client(_site))
+			Func<string, string> filtered = htmlFilter =>
 			{
-				client.Login("jnovak", "Heslo-123");
-				Assert.Contains("<p>Poznámka</p>", (string)client.Call(token)["Data"]);
-			}
-			using (_site.Config("HtmlFilter", $"<FontFilterType>2</FontFilterType>{rules}<Remove Path=\"//nothing\" />"))
-			using (var client = new Client(_site))
-			{
-				client.Login("jnovak", "Heslo-123");
-				Assert.Contains("<p style=\"margin:0;\" class=\"font-family-calibri font-size-11pt color-red \">Jan Novák</p>", (string)client.Call(token)["Data"]);
-			}
-			using (_site.Config("HtmlFilter", $"<FontFilterType>0</FontFilterType>{rules}<Remove Path=\"//nothing\" />"))
-			using (var client = new Client(_site))
-			{
-				client.Login("jnovak", "Heslo-123");
-				Assert.Contains("<p style=\"font-family: Verdana; font-size: 10pt\">Poznámka</p>", (string)client.Call(token)["Data"]);
-			}
+				using (_site.Config("HtmlFilter", htmlFilter))
+				using (var client = new Client(_site))
+				{
+					client.Login("jnovak", "Heslo-123");
+					return (string)client.Call(token)["Data"];
+				}
+			};
+			// no ReplaceBefore or ReplaceAfter rules; a font that matches none of two rules is kept once
+			var removed = filtered("<FontFilterType>1</FontFilterType><Remove FontStyle=\"font-family: Verdana; font-size: 10pt\" /><Remove Font=\"11pt Calibri\" Color=\"#1F497D\" />");
+			Assert.Contains("<p>Poznámka</p>", removed);
+			Assert.Contains("<p>S pozdravem</p>", removed);
+			Assert.Contains("<p style=\"margin:0;font-size: 11pt;font-family: Calibri;color:red;\">Jan Novák</p>", removed);
+			Assert.Contains("<p style=\"font-family: 'Times New Roman', Arial;\">Příloha</p>", removed);
+			// without font rules, no font is removed
+			Assert.Contains("<p style=\"font-size: 10pt;font-family: Verdana;\">Poznámka</p>", filtered("<FontFilterType>1</FontFilterType><Remove Path=\"//nothing\" />"));
+
+			var replaced = filtered("<FontFilterType>2</FontFilterType><Remove Path=\"//nothing\" />");
+			Assert.Contains("<p style=\"margin:0;\" class=\"font-family-calibri font-size-11pt color-red \">Jan Novák</p>", replaced);
+			Assert.Contains("<p class=\"font-family-times-new-roman-arial \">Příloha</p>", replaced);
+
+			Assert.Contains("<p style=\"font-family: Verdana; font-size: 10pt\">Poznámka</p>", filtered("<FontFilterType>0</FontFilterType><Remove Path=\"//nothing\" />"));
 		}
 	}
 }

@@ -66,7 +66,10 @@ namespace Fenrivo.WebForms.Tests
 				var log = File.ReadAllText(Path.Combine(_site.Folder, "QICommunication.log"));
 				Assert.Single(Regex.Matches(log, "\"PFPFID\":\"259541,11241\",\"MasterID\":null,\"Definition\":true"));
 
-				Assert.Equal("System.Security.Authentication.AuthenticationException", (string)client.Call("GetForm?PFPFID=QUJD")["Data"]["ClassName"]);
+				var error = client.Call("GetForm?PFPFID=QUJD")["Data"];
+				Assert.Equal("System.Security.Authentication.AuthenticationException", (string)error["ClassName"]);
+				// the browser gets the class and the message, not the server's stack trace
+				Assert.Null(error["StackTraceString"]);
 			}
 		}
 

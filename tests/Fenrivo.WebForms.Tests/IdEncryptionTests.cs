@@ -29,6 +29,19 @@ namespace Fenrivo.WebForms.Tests
 			Assert.Equal("259541", Controller.Encrypt(plain, "259541"));
 		}
 
+		[Fact]
+		public void IdsEncryptedAndDecryptedOnManyThreadsAtOnceRoundTrip()
+		{
+			var config = KeyedConfig(true);
+			var failed = 0;
+			System.Threading.Tasks.Parallel.For(0, 20000, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 8 }, i =>
+			{
+				if (Controller.Decrypt(config, Controller.Encrypt(config, "259541" + i)) != "259541" + i)
+					System.Threading.Interlocked.Increment(ref failed);
+			});
+			Assert.Equal(0, failed);
+		}
+
 		[Theory]
 		[InlineData("259541,11241", true)]
 		[InlineData("12a", false)]

@@ -87,6 +87,7 @@ namespace Fenrivo.WebForms.Tests
 			Assert.True(new Function { PFPFU = "900,11241", BUID = Function.fullBUID[3] }.IsAvailable());
 			Assert.False(new Function { PFU = "900,11242", PFPFU = "900,11241", BUID = Function.fullBUID[3] }.IsAvailable());
 			Assert.False(new Function { PFU = "900,11241", BUID = "1,1" }.IsAvailable());
+			Assert.False(new Function { BUID = Function.fullBUID[3] }.IsAvailable());
 		}
 
 		[Fact]

@@ -124,14 +124,39 @@ namespace Fenrivo.WebForms.Tests
 		}
 
 		[Fact]
-		public void RedirectAspxRedirectsToTheUrl()
+		public void RedirectAspxRedirectsToThisSiteOrTheQIServer_AndAnyOtherAddressToTheStartPage()
 		{
+			using (_site.Config("Server", "https://qi.example/demo/cgi-bin/icdisp.exe?act=soap"))
 			using (var client = new Client(_site))
 			{
-				var response = client.Get("Redirect.aspx?Url=" + Uri.EscapeDataString("https://qi.example/doc?id=1"));
-				Assert.Equal(HttpStatusCode.Found, response.StatusCode);
-				Assert.Equal("https://qi.example/doc?id=1", response.Headers.Location.ToString());
+				Func<string, string> location = url =>
+				{
+					var response = client.Get("Redirect.aspx?Url=" + Uri.EscapeDataString(url));
+					Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+					return response.Headers.Location.ToString();
+				};
+				Assert.Equal("https://qi.example/doc?id=1", location("https://qi.example/doc?id=1"));
+				Assert.Equal("/Default.aspx?id=1", location("/Default.aspx?id=1"));
+				Assert.Equal("/", location("https://evil.example/login"));
 			}
+		}
+
+		[Fact]
+		public void InitFromFileWatchesTheFileWhenAskedTo()
+		{
+			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+			var file = Path.Combine(folder, "WebForms.config");
+			try
+			{
+				new Config { Server = "http://127.0.0.1:1/" }.Save(file);
+				using (var config = new Config())
+				{
+					config.InitFromFile(file);
+					new Config { Server = "http://127.0.0.1:2/" }.Save(file);
+					Assert.True(Eventually(() => config.Server == "http://127.0.0.1:2/"));
+				}
+			}
+			finally { Directory.Delete(folder, true); }
 		}
 
 		[Fact]

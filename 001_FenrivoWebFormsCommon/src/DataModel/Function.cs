@@ -94,7 +94,7 @@ namespace Fenrivo.WebForms.Common.DataModel
 
             if (string.IsNullOrEmpty(PFU))
             {
-                PFU = function.PFPFU;
+                PFU = function.PFPFU ?? string.Empty;
             }
 
             return (PFU.EndsWith("11262") || PFU.EndsWith("11241") || PFU.EndsWith("11263") || PFU.EndsWith("9999") || PFU.EndsWith("11513") || PFU.EndsWith("11309") || PFU.EndsWith("11460") || PFU.EndsWith("11474") || PFU.EndsWith("10158") || PFU.EndsWith("11557") || PFU.EndsWith("11624") || PFU.EndsWith("11566") || PFU.EndsWith("10516")) && Array.IndexOf(Function.fullBUID, function.BUID) > -1;

@@ -35,7 +35,7 @@ namespace Fenrivo.WebForms.QI
 		public static string ExtAppId { get; set; }
 		public static string ConfigFile { get; set; }
 		public static string UrlWsIs { get; set; }
-		public static string RootDir { get { return RunningInPortal ? string.IsNullOrEmpty(ConfigFile) ? "~/Modules/QIWebForms/" : Path.GetDirectoryName(ConfigFile) ?? "" : "~/"; } }
+		public static string RootDir { get { return RunningInPortal ? string.IsNullOrEmpty(ConfigFile) ? "~/Modules/QIWebForms/" : VirtualPathUtility.AppendTrailingSlash(Path.GetDirectoryName(ConfigFile) ?? "") : "~/"; } }
 		public static Controller Current => GetCurrentController(null, true);
 
 		public static Controller GetCurrentController(HttpContext ctx = null, bool createNewIfNotExists = true)
@@ -281,7 +281,7 @@ namespace Fenrivo.WebForms.QI
 				WriteToLog("PrepareLoginParams: ctx.Request.Url is null");
 			else if (ctx.Request.ApplicationPath == null)
 				WriteToLog("PrepareLoginParams: ctx.Request.ApplicationPath is null");
-			string wfUrl = ctx.Request.Url.GetLeftPart(UriPartial.Authority) + VirtualPathUtility.AppendTrailingSlash(ctx.Request.ApplicationPath);
+			string wfUrl = ctx?.Request?.Url == null || ctx.Request.ApplicationPath == null ? "" : ctx.Request.Url.GetLeftPart(UriPartial.Authority) + VirtualPathUtility.AppendTrailingSlash(ctx.Request.ApplicationPath);
 
 			if (_clientGuid == null)
 				_clientGuid = Guid.NewGuid().ToString();
@@ -701,7 +701,7 @@ namespace Fenrivo.WebForms.QI
 				{
 					await LoginInternal();
 					SetCurrentContext(ctx);
-					return await SetData(formData);
+					return await SetData(formData, silent);
 				}
 				else CheckException(formResult);
 				return null;
@@ -1074,6 +1074,8 @@ namespace Fenrivo.WebForms.QI
 				var encryptor = GetEncryptor(config);
 				try
 				{
+					// The shared transform serves one thread at a time.
+					lock (_sync)
 					using (var ms = new MemoryStream())
 					using (var stream = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
 					{
@@ -1166,6 +1168,8 @@ namespace Fenrivo.WebForms.QI
 				var decryptor = GetDecryptor(config);
 				try
 				{
+					// The shared transform serves one thread at a time.
+					lock (_sync)
 					using (var ms = new MemoryStream(buff))
 					using (var stream = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
 					using (var sr = new StreamReader(stream, Encoding.UTF8))

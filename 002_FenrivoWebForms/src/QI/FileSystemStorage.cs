@@ -53,11 +53,11 @@ internal class FileSystemStorage : IIsolatedStorage
             }
             return Task.FromResult(File.Create(path) as Stream);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // A failed Task, so awaiting this after a failure throws the real error.
+            return Task.FromException<Stream>(ex);
         }
-        // Returns a null Task, not a Task holding null, so awaiting this after a failure throws.
-        return null;
     }
 
     public Task<bool> Delete(string file)

@@ -30,5 +30,6 @@ internal class ShutdownWatcher : IRegisteredObject
         Log.WriteLine(s);
         Controller.WriteToLog(s, false);
         ShutdownRequested = true;
+        HostingEnvironment.UnregisterObject(this);
     }
 }
