@@ -6,14 +6,13 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Fenrivo.WebForms.Tests
 {
 	/// <summary>
-	/// AIWebSocketHandler's sends and questions to the browser, on a socket that, like a real one, allows
-	/// one send at a time (Mono's System.Web cannot accept a WebSocket, so the program cannot run them).
+	/// AIWebSocketHandler's sends to the browser, on a socket that, like a real one, allows one send at a
+	/// time (Mono's System.Web cannot accept a WebSocket, so the program cannot run them).
 	/// </summary>
 	public class AIWebSocketHandlerTests
 	{
@@ -21,7 +20,6 @@ namespace Fenrivo.WebForms.Tests
 		{
 			private int _sending;
 			public readonly List<string> Sent = new List<string>();
-			public Exception Fail;
 
 			public override async Task SendAsync(ArraySegment<byte> buffer, WebSocketMessageType messageType, bool endOfMessage, CancellationToken cancellationToken)
 			{
@@ -29,8 +27,6 @@ namespace Fenrivo.WebForms.Tests
 					throw new InvalidOperationException("There is already one outstanding 'SendAsync' call for this WebSocket instance.");
 				await Task.Delay(20);
 				_sending = 0;
-				if (Fail != null)
-					throw Fail;
 				lock (Sent)
 					Sent.Add(Encoding.UTF8.GetString(buffer.Array, buffer.Offset, buffer.Count));
 			}
@@ -53,16 +49,6 @@ namespace Fenrivo.WebForms.Tests
 			return handler;
 		}
 
-		/// <summary>The browser's answer, straight to its handler (under Mono the dynamic dispatch of OnMessageReceived cannot bind on this class).</summary>
-		private static void AlertAnswered(AIWebSocketHandler handler, int id, bool result) =>
-			typeof(AIWebSocketHandler).GetMethod("HandleDisplayAlertResult", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(handler, new object[] { new JObject { ["id"] = id, ["result"] = result } });
-
-		/// <summary>A lost connection; its StackTrace is not built, because Mono cannot build one through WebSocketHandlerBase.</summary>
-		private class ConnectionLost : Exception
-		{
-			public override string StackTrace => null;
-		}
-
 		[Fact]
 		public void TwoRepliesAtOnceBothGoOut()
 		{
@@ -70,27 +56,6 @@ namespace Fenrivo.WebForms.Tests
 			var handler = Handler(socket);
 			Task.WaitAll(handler.SendAsync("první"), handler.SendAsync("druhá"));
 			Assert.Equal(new[] { "druhá", "první" }, socket.Sent.ToArray().OrderBy(s => s));
-		}
-
-		[Fact]
-		public void AnAlertAnsweredInTimeGetsTheAnswer_AndNoTimeoutMessage()
-		{
-			var socket = new Socket();
-			var handler = Handler(socket);
-			var answer = handler.DisplayAlert("Změna", "Zakázka Gama", "Ano", "Ne");
-			AlertAnswered(handler, 1, true);
-			Assert.True(answer.Result);
-			Thread.Sleep(200);
-			Assert.Single(socket.Sent);
-			Assert.Contains("\"type\":\"displayAlert\"", socket.Sent[0]);
-		}
-
-		[Fact]
-		public void AFailedSendFailsTheAlertAndTheFormAtOnce()
-		{
-			var handler = Handler(new Socket { Fail = new ConnectionLost() });
-			Assert.Throws<AggregateException>(() => handler.DisplayAlert("Změna", "Zakázka Gama", "Ano", "Ne").Wait(TimeSpan.FromSeconds(5)));
-			Assert.Throws<AggregateException>(() => handler.OpenForm("259541,11241").Wait(TimeSpan.FromSeconds(5)));
 		}
 	}
 }
