@@ -1,10 +1,9 @@
 using System;
-using System.Runtime.Serialization;
 
 namespace Fenrivo.WebForms
 {
 	/// <summary>
-	/// A value the user entered was refused. FieldName travels with the exception's JSON, so the
+	/// A value the user entered was refused. GetData's exception JSON carries FieldName, so the
 	/// browser can point at the field.
 	/// </summary>
 	[Serializable]
@@ -16,11 +15,5 @@ namespace Fenrivo.WebForms
 		}
 
 		public string FieldName { get; }
-
-		public override void GetObjectData(SerializationInfo info, StreamingContext context)
-		{
-			base.GetObjectData(info, context);
-			info.AddValue(nameof(FieldName), FieldName);
-		}
 	}
 }

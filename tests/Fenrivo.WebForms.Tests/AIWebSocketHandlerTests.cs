@@ -42,18 +42,12 @@ namespace Fenrivo.WebForms.Tests
 			public override Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> buffer, CancellationToken cancellationToken) => throw new NotSupportedException();
 		}
 
-		private static AIWebSocketHandler Handler(Socket socket)
-		{
-			var handler = new AIWebSocketHandler(null);
-			typeof(WebSocketHandlerBase).GetProperty("Socket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(handler, socket);
-			return handler;
-		}
-
 		[Fact]
 		public void TwoRepliesAtOnceBothGoOut()
 		{
 			var socket = new Socket();
-			var handler = Handler(socket);
+			var handler = new AIWebSocketHandler(null);
+			typeof(WebSocketHandlerBase).GetProperty("Socket", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(handler, socket);
 			Task.WaitAll(handler.SendAsync("první"), handler.SendAsync("druhá"));
 			Assert.Equal(new[] { "druhá", "první" }, socket.Sent.ToArray().OrderBy(s => s));
 		}
