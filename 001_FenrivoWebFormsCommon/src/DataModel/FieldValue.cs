@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace Fenrivo.WebForms.Common.DataModel
 {
     public class FieldValue
@@ -20,9 +18,7 @@ namespace Fenrivo.WebForms.Common.DataModel
         public string Name { get; set; }
         public int? ReadOnly { get; set; }
         public int? Visible { get; set; }
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int? required = null;
-        public int? Required { get => required; set => this.required = value; }
+        public int? Required { get; set; }
 
         public string Value { get; set; }
         public FieldValueEventEnum Event { get; set; }
