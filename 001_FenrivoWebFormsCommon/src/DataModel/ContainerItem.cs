@@ -48,8 +48,7 @@ namespace Fenrivo.WebForms.Common.DataModel
         /// </summary>
         public ContainerItem Clone()
         {
-            ContainerItem iClone = (this.MemberwiseClone() as ContainerItem);
-            return iClone;
+            return (ContainerItem)this.MemberwiseClone();
         }
         /// <summary>
         /// Also used by GridColumn.Type, so values must stay stable for both.
