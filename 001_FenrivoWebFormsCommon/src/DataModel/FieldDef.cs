@@ -81,19 +81,19 @@ namespace Fenrivo.WebForms.Common.DataModel
         /// Only Hidden == 0 means visible, and any nonzero value hides. For ReadOnly and Required
         /// only exactly 1 counts.
         /// </summary>
-        public static bool IsVisible(this FieldDef fieldValue)
+        public static bool IsVisible(this FieldDef fieldDef)
         {
-            return fieldValue.Hidden == 0;
+            return fieldDef.Hidden == 0;
         }
 
-        public static bool IsReadOnly(this FieldDef fieldValue)
+        public static bool IsReadOnly(this FieldDef fieldDef)
         {
-            return fieldValue.ReadOnly == 1;
+            return fieldDef.ReadOnly == 1;
         }
         
-        public static bool IsRequired(this FieldDef fieldValue)
+        public static bool IsRequired(this FieldDef fieldDef)
         {
-            return fieldValue.Required == 1;
+            return fieldDef.Required == 1;
         }
 
         
