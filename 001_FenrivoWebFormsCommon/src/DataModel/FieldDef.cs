@@ -116,9 +116,7 @@ namespace Fenrivo.WebForms.Common.DataModel
             }
             else
             {
-                var retVal = fieldDef.Mask.Split(';').ToList().FirstOrDefault();
-
-                return retVal;
+                return fieldDef.Mask.Split(';').FirstOrDefault();
             }
         }
       
@@ -135,9 +133,7 @@ namespace Fenrivo.WebForms.Common.DataModel
 
             var values = fieldDef.Values.Split(',');
             var displayValues = fieldDef.DisplayValues.Split(',');
-            var retVal = displayValues[values.ToList().IndexOf(value)];
-
-            return retVal;
+            return displayValues[Array.IndexOf(values, value)];
         }
 
         public static int[] GetEnumValues(this FieldDef fieldDef)
@@ -154,9 +150,7 @@ namespace Fenrivo.WebForms.Common.DataModel
           
             var values = fieldDef.Values.Split(',');
 
-            var retVal = Array.ConvertAll<string, int>(values, int.Parse);
-
-            return retVal;
+            return Array.ConvertAll(values, int.Parse);
         }
 
         public static string[] GetEnumDisplayValues(this FieldDef fieldDef)
@@ -171,9 +165,7 @@ namespace Fenrivo.WebForms.Common.DataModel
                 return null;
             }
 
-            var displayValues = fieldDef.DisplayValues.Split(',');
-
-            return displayValues;
+            return fieldDef.DisplayValues.Split(',');
         }
 
         /// <summary>
