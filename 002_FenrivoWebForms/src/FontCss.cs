@@ -108,42 +108,42 @@ namespace Fenrivo.WebForms
 		/// <param name="name">Sets name of font family to remove.</param>
 		public void RemoveFontFamily(string name)
 		{
-			string[] fifxeds = FontsFamilies;
-			if (fifxeds == null)
+			string[] families = FontsFamilies;
+			if (families == null)
 			{
 				return;
 			}
 			// Family names are compared without surrounding quotes and ignoring case, so 'Arial'
 			// matches Arial.
 			string removed = _fontFamilyRegex.Match(name).Groups[1].Value.Trim();
-			List<string> retrictedFonts = new List<string>(fifxeds);
-			for (int i = retrictedFonts.Count - 1; i>=0; i--)
+			List<string> fonts = new List<string>(families);
+			for (int i = fonts.Count - 1; i>=0; i--)
 			{
-				if (_fontFamilyRegex.Match(retrictedFonts[i]).Groups[1].Value.Trim().Equals(removed, _invComp))
+				if (_fontFamilyRegex.Match(fonts[i]).Groups[1].Value.Trim().Equals(removed, _invComp))
 				{
-					retrictedFonts.RemoveAt(i);
+					fonts.RemoveAt(i);
 				}
 			}
 			// Family is rewritten only when something was removed, so the original formatting is
 			// kept otherwise.
-			if (fifxeds.Length != retrictedFonts.Count)
+			if (families.Length != fonts.Count)
 			{
-				Family = string.Join(", ", retrictedFonts);
+				Family = string.Join(", ", fonts);
 			}
 		}
 
 		public bool ContainsFamily( string name)
 		{
-			string[] fifxeds = FontsFamilies;
-			if (fifxeds == null)
+			string[] families = FontsFamilies;
+			if (families == null)
 			{
 				return false;
 			}
-			string removed = _fontFamilyRegex.Match(name).Groups[1].Value.Trim();
-			List<string> retrictedFonts = new List<string>(fifxeds);
-			for (int i = retrictedFonts.Count - 1; i >= 0; i--)
+			string searched = _fontFamilyRegex.Match(name).Groups[1].Value.Trim();
+			List<string> fonts = new List<string>(families);
+			for (int i = fonts.Count - 1; i >= 0; i--)
 			{
-				if (_fontFamilyRegex.Match(retrictedFonts[i]).Groups[1].Value.Trim().Equals(removed, _invComp))
+				if (_fontFamilyRegex.Match(fonts[i]).Groups[1].Value.Trim().Equals(searched, _invComp))
 				{
 					return true;
 				}

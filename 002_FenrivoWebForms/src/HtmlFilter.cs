@@ -190,11 +190,11 @@ namespace Fenrivo.WebForms
 				HtmlNodeCollection nodeCollection = doc.DocumentNode.SelectNodes(nodePath);
 				if (nodeCollection != null)
 				{
-					foreach (HtmlNode item2 in nodeCollection)
+					foreach (HtmlNode node in nodeCollection)
 					{
 						// removeNodes is run before processFonts, so style elements inside removed
 						// nodes are never processed.
-						RemoveChild(item2.ParentNode, item2, !deep);
+						RemoveChild(node.ParentNode, node, !deep);
 					}
 				}
 			}
