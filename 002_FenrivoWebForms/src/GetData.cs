@@ -354,25 +354,25 @@ namespace Fenrivo.WebForms
                                 if (qiDto != null)
                                 {
                                     //get the parameters
-                                    string activeFilter = qiDto.DTOParams?.FirstOrDefault(x => x.Name == "DataFilter")?.Value;
-                                    string textFilter = qiDto.DTOParams?.FirstOrDefault(x => x.Name == "ActiveFilter")?.Value;
-                                    string masterid = Decrypt(qiDto.DTOParams?.FirstOrDefault(x => x.Name == "DSPFID")?.Value);
-                                    string pfpfid = qiDto.DTOParams?.FirstOrDefault(x => x.Name == "FieldName")?.Value;
+                                    string dataFilter = qiDto.DTOParams?.FirstOrDefault(x => x.Name == "DataFilter")?.Value;
+                                    string activeFilter = qiDto.DTOParams?.FirstOrDefault(x => x.Name == "ActiveFilter")?.Value;
+                                    string dspfid = Decrypt(qiDto.DTOParams?.FirstOrDefault(x => x.Name == "DSPFID")?.Value);
+                                    string fieldName = qiDto.DTOParams?.FirstOrDefault(x => x.Name == "FieldName")?.Value;
 
-                                    var form = await controller.GetSelectFunctionAsync(masterid, pfpfid, qiDto.FormData, qiDto.Record, activeFilter, textFilter);
+                                    var form = await controller.GetSelectFunctionAsync(dspfid, fieldName, qiDto.FormData, qiDto.Record, dataFilter, activeFilter);
                                     HttpContext.Current = ctx;
                                     if (form == null && (qiDto.Record != null) && (qiDto.Record.RecNo == -1) )
                                     {
-                                        form = await controller.GetSelectFunctionAsync(masterid, pfpfid, qiDto.FormData, null, activeFilter, textFilter);
+                                        form = await controller.GetSelectFunctionAsync(dspfid, fieldName, qiDto.FormData, null, dataFilter, activeFilter);
                                         HttpContext.Current = ctx;
                                     }
 
                                     if (form != null)
                                     {
-                                        var filset = await controller.GetFormDefinition(Decrypt(form.PFID), null, null, null);
+                                        var formDefinition = await controller.GetFormDefinition(Decrypt(form.PFID), null, null, null);
                                         HttpContext.Current = ctx;
-                                        FormHelper.MergeDataModules(filset.DataModule, form.DataModule, false);
-                                        var fd = Converters.CreateWebForm(filset);
+                                        FormHelper.MergeDataModules(formDefinition.DataModule, form.DataModule, false);
+                                        var fd = Converters.CreateWebForm(formDefinition);
                                         fd.IsF4 = true;
                                         dto = new Common.DTO.DataDTO { Type = "form", FormData = fd, SSID = CreateSid(ctx, controller) };
                                     }
@@ -503,7 +503,7 @@ namespace Fenrivo.WebForms
                                 QIDataDTO qiDto = ParsePostedContent(ctx);
                                 if (qiDto?.Data != null)
                                 {
-                                    text = qiDto?.Data as string;
+                                    text = qiDto.Data as string;
                                 }
                                 else
                                 {
@@ -1111,13 +1111,13 @@ namespace Fenrivo.WebForms
                 if (Controller.Current != null)
                 {
                     if (Controller.Current.IsLogged())
-                        return new ValueTuple<bool, Exception>(true, null);
+                        return (true, null);
 
                     var portalLogin = Controller.Current.PortalLogin;
                     var portalPwd = Controller.Current.PortalPwd;
                     return await Controller.Current.Login(portalLogin, portalPwd).ConfigureAwait(true);
                 }
-                return new ValueTuple<bool, Exception>(false, null);
+                return (false, null);
             }
             finally
             {
