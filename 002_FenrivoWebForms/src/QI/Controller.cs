@@ -323,7 +323,7 @@ namespace Fenrivo.WebForms.QI
 				}
 				if (loginResult.Exception != null)
 					WriteToLog(loginResult.Exception);
-				return (res: res, exception: loginResult.Exception);
+				return (res, loginResult.Exception);
 			}
 			finally
 			{
@@ -348,7 +348,7 @@ namespace Fenrivo.WebForms.QI
 			throw new AuthenticationException(string.Empty, res.exception);
 		}
 
-		public async Task<(bool success, Exception _exception)> LoginNia(string wsLogin, string wsPwd, string loginId, string tokenXml)
+		public async Task<(bool success, Exception exception)> LoginNia(string wsLogin, string wsPwd, string loginId, string tokenXml)
 		{
 			var extAppId = ExtAppId ?? Config.ExtAppId;
 			var ctx = HttpContext.Current;
@@ -366,11 +366,11 @@ namespace Fenrivo.WebForms.QI
 						Nia.Log($"Login OK." + "\n");
 					}
 					else
-						Nia.Log($"L`ogin failed : {ex?.Message}" + "\n");
+						Nia.Log($"Login failed : {ex?.Message}" + "\n");
 
-					return (success: success, _exception: ex);
+					return (success, ex);
 				}
-				return (success: false, _exception: loginResult.Exception);
+				return (false, loginResult.Exception);
 
 			}
 			finally
@@ -832,9 +832,9 @@ namespace Fenrivo.WebForms.QI
 					var now = DateTime.UtcNow.Ticks;
 					var old = now - _ssidValidityTicks;
 					//remove all old ssids
-					var ssdsc = _ssids.Where(a => a.Item2 >= old).ToList();
-					ssdsc.Add((value, now));
-					_ssids = ssdsc;
+					var ssids = _ssids.Where(a => a.Item2 >= old).ToList();
+					ssids.Add((value, now));
+					_ssids = ssids;
 				}
 			}
 		}
