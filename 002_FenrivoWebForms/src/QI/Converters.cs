@@ -9,14 +9,14 @@ public static class Converters
     /// Returns the part after the first comma, or the whole string when there is no comma. For
     /// example, "12,34" gives "34" and "56" gives "56". Null or empty input is returned unchanged.
     /// </summary>
-    public static string GetU(string ID)
+    public static string GetU(string id)
     {
-        if (string.IsNullOrEmpty(ID))
+        if (string.IsNullOrEmpty(id))
         {
-            return ID;
+            return id;
         }
-        int U = ID.IndexOf(',');
-        return ID.Substring(U + 1);
+        int comma = id.IndexOf(',');
+        return id.Substring(comma + 1);
     }
 
     /// <summary>
@@ -137,7 +137,7 @@ public static class Converters
         }
         if (instance.Filters != null)
         {
-            result.Filters = instance.Filters.Select(fd => fd.CreateFilter()).ToArray();
+            result.Filters = instance.Filters.Select(f => f.CreateFilter()).ToArray();
         }
         return result;
     }

@@ -28,8 +28,7 @@ public static class Extensions
     /// </summary>
     public static string ToCamelCase(this string s)
     {
-        var divider = 1;
-        return char.ToLowerInvariant(s[0]) + s.Substring(divider);
+        return char.ToLowerInvariant(s[0]) + s.Substring(1);
     }
 
     /// <summary>
@@ -115,7 +114,7 @@ public static class Extensions
     {
         StringBuilder builder = new StringBuilder(bytes.Length * 2);
         foreach (byte b in bytes)
-            builder.Append(b.ToString("x2").ToLower());
+            builder.Append(b.ToString("x2"));
 
         return builder.ToString();
     }
