@@ -169,7 +169,7 @@ namespace Fenrivo.WebForms
         {
             var retVal = "";
             if (toolItem.StartsWith("#mailto:"))
-                retVal = "<a href=\"" + toolItem.Substring(1) + $"\">Klikněte pro odeslání mailu</a>";
+                retVal = "<a href=\"" + toolItem.Substring(1) + "\">Klikněte pro odeslání mailu</a>";
             else if (toolItem.StartsWith("#sms:"))
                 retVal = "<a href=\"" + toolItem.Substring(1) + "\">Klikněte pro odeslání sms</a>";
             else if (toolItem.StartsWith("#tel:"))

@@ -328,7 +328,7 @@ public class AIWebSocketHandler : WebSocketHandlerBase, IAICommunicationHandler,
             items = _completionSources.Values.ToList();
         foreach (var item in items)
         {
-            if (item.tcs as TaskCompletionSource<bool> is TaskCompletionSource<bool> tcsb)
+            if (item.tcs is TaskCompletionSource<bool> tcsb)
             {
                 if (!tcsb.Task.IsCanceled && !tcsb.Task.IsCompleted && !tcsb.Task.IsFaulted)
                     tcsb.TrySetResult(false);

@@ -14,7 +14,7 @@ namespace Fenrivo.WebForms
             var idUkonu = Request.QueryString["Id"];
             var result = Request.QueryString["Result"];
 
-            Dingo.Authentication.Nia.messages.ADUStatusResponse udajOovereni = null;
+            Dingo.Authentication.Nia.messages.ADUStatusResponse aduStatus = null;
             if (result == "1")
             {
                 var auth = QI.Controller.Current.NiaAuthentication as Dingo.Authentication.Nia.NiaAuthResult;
@@ -24,9 +24,9 @@ namespace Fenrivo.WebForms
                     niaActAsToken = Dingo.Authentication.Nia.Nia.GetActAsToken(auth);
                     QI.Controller.Current.NiaActAsToken = niaActAsToken;
                 }
-                udajOovereni = Dingo.Authentication.Nia.Nia.ADUCheckStatus(idUkonu, auth, niaActAsToken as SecurityToken);
+                aduStatus = Dingo.Authentication.Nia.Nia.ADUCheckStatus(idUkonu, auth, niaActAsToken);
             }
-            var json = Newtonsoft.Json.JsonConvert.SerializeObject(udajOovereni);
+            var json = Newtonsoft.Json.JsonConvert.SerializeObject(aduStatus);
             Controls.Add(new LiteralControl("<html><head><script type=\"text/javascript\">"));
             Controls.Add(new LiteralControl("try {"));
             Controls.Add(new LiteralControl("if (typeof(window.opener.Fenrivo.WebForms.WebApp.DataSignature.ProcessSignedDataNia) != 'undefined') {"));
