@@ -342,7 +342,7 @@ namespace Fenrivo.WebForms
     #endregion
 
 
-    #region public class ControllerPersistanceData
+    #region public class ControllerPersistenceData
     /// <summary>
     /// Session state that is written to an XML .sav file when the host stops and read back when a
     /// controller with the same ASP.NET session id is registered.
@@ -371,7 +371,7 @@ namespace Fenrivo.WebForms
         #endregion
 
         #region Methods
-        #region static ControllerPersistanceData LoadFromFile(string fileName, ICryptoTransform decryptor)
+        #region static ControllerPersistenceData LoadFromFile(string fileName, ICryptoTransform decryptor)
         /// <summary>
         /// Decryptor and encryptor must use the same key and IV as in SaveToFile. A null decryptor
         /// reads the file as plain UTF-8 XML. A mismatched decryptor typically throws
@@ -449,7 +449,7 @@ namespace Fenrivo.WebForms
     #endregion
 
 
-    #region public static class StringExtensions
+    #region public static class StringExtension
     /// <summary>
     /// Parses loose boolean text in the formats "0", "1", "yes", "no", "true" and "false".
     /// </summary>
@@ -461,7 +461,7 @@ namespace Fenrivo.WebForms
         /// </summary>
         public static bool ToBool(this string value)
         {
-            return TryToBool(value, out var isValid);
+            return TryToBool(value, out _);
         }
 
         /// <summary>

@@ -207,7 +207,7 @@ namespace Fenrivo.WebForms
 					}
 
 					var now = DateTime.UtcNow;
-					// Optionally: izbaci stare seije koje jo nisu uhvaene processSessionEnd
+					// Optionally: izbaci stare sesije koje još nisu uhvaćene processSessionEnd
 					var expired = _controllers.Where(c => (now - c.LastAccess).TotalMinutes > timeout).ToList();
 					foreach (var c in expired)
 					{
